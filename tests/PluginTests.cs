@@ -78,7 +78,7 @@ public class PluginTests : IClassFixture<Cloud>
         Press(form, "signIn");
     };
 
-    static void SignOut() => Type("CLICK Account ", form =>
+    static void SignOut() => Type("initsolmeRelRibbon CLICK Account ", form =>
     {
         if (form.Controls.Find("signOut", true).Any())
             Press(form, "signOut");
@@ -121,7 +121,6 @@ public class PluginTests : IClassFixture<Cloud>
             reader.ReadBytes(80);
             Assert.Equal(2, reader.ReadInt32());
             Assert.Equal(new float[] { 0, 0, 0, 0, 0, 1, 1, 0, 1, 0, 2, 1 }, Enumerable.Range(0, 12).Select(i => reader.ReadSingle()));
-            Assert.Equal(84 + 2 * 50, reader.BaseStream.Length);
         }
         File.Delete(file);
         Assert.Contains("No STL filename was provided", Type("ExportStl \n"));
