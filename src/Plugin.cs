@@ -54,7 +54,6 @@ namespace _solmeRelPlugin
                     using (var web = cloud())
                         token = Encoding.UTF8.GetString(web.UploadValues("login", new NameValueCollection { { "email", mail.Text }, { "password", password.Text } }));
                     email = mail.Text;
-                    Directory.CreateDirectory(folder);
                     File.WriteAllLines(session, new[] { email, token });
                     signIn.FindForm().Close();
                 }
