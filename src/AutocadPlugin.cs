@@ -56,23 +56,23 @@ namespace _pelbeRa
         [Autodesk.AutoCAD.Runtime.CommandMethod("initsolmeRelRibbon", Autodesk.AutoCAD.Runtime.CommandFlags.Transparent)]
         public void initsolmeRelRibbon()
         {
-            RibbonControl ribbonControlfinal = Autodesk.Windows.ComponentManager.Ribbon;
+            RibbonControl ribbonControl = Autodesk.Windows.ComponentManager.Ribbon;
 
             #region Create our Tab
-            if (ribbonControlfinal != null)
+            if (ribbonControl != null)
             {
                 // Any existing tab with this id is removed first, so running the command again
                 // replaces the tab instead of adding a duplicate.
-                RibbonTab CWPRibbonTab = ribbonControlfinal.FindTab("solmeRel");
-                if (CWPRibbonTab != null)
-                    ribbonControlfinal.Tabs.Remove(CWPRibbonTab);
+                RibbonTab ribbonTab = ribbonControl.FindTab("solmeRel");
+                if (ribbonTab != null)
+                    ribbonControl.Tabs.Remove(ribbonTab);
 
-                CWPRibbonTab = new RibbonTab();
-                CWPRibbonTab.Title = "solmeRel";
-                CWPRibbonTab.Id = "solmeRel";
+                ribbonTab = new RibbonTab();
+                ribbonTab.Title = "solmeRel";
+                ribbonTab.Id = "solmeRel";
 
-                ribbonControlfinal.Tabs.Add(CWPRibbonTab);
-                addContent(CWPRibbonTab);
+                ribbonControl.Tabs.Add(ribbonTab);
+                addContent(ribbonTab);
             }
             #endregion
 
@@ -177,7 +177,7 @@ namespace _pelbeRa
         }
     }
 
-    #region Ribboin Button Click
+    #region Ribbon Button Click
 
     public class RibbonButtonCommandHandler : System.Windows.Input.ICommand
     {
