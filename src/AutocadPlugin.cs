@@ -191,9 +191,8 @@ namespace _pelbeRa
         {
             Document acDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
             Editor ed = acDoc.Editor;
-            Database db = acDoc.Database;
 
-            //Prompt the user for the pline entity
+            //Prompt the user for the STL filename
             PromptResult pr = ed.GetString("\nEnter STL filename: ");
             if (pr.Status != Autodesk.AutoCAD.EditorInput.PromptStatus.OK)
             {
@@ -261,11 +260,6 @@ namespace _pelbeRa
         {
             Document editorDOC = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
 
-            Editor ed = editorDOC.Editor;
-            Database db = editorDOC.Database;
-
-
-
             AcadDocument doc = editorDOC.GetAcadDocument() as AcadDocument;
             var exportOptions = new ExportOptions();
             exportOptions.fileName = Path.GetFileNameWithoutExtension(editorDOC.Name);
@@ -297,7 +291,6 @@ namespace _pelbeRa
                 return;
             }
 
-            db.MaintenanceReleaseVersion.ToString();
             // The version string sent with the upload is fixed text and is not read from the
             // database.
             string version = "Autodesk AutoCAD 2019";

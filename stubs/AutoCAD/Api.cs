@@ -57,7 +57,6 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public readonly string Name;
         internal readonly List<float[]> Faces;
         public readonly EditorInput.Editor Editor = new EditorInput.Editor();
-        public readonly DatabaseServices.Database Database = new DatabaseServices.Database();
         public object GetAcadDocument() => new Interop.AcadDocument();
         public void SendStringToExecute(string command, bool activate, bool wrapUpInactiveDoc, bool echoCommand) => Host.Post(command);
     }
@@ -83,10 +82,7 @@ namespace Autodesk.AutoCAD.Colors
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public class Database
-    {
-        public int MaintenanceReleaseVersion;
-    }
+    public sealed class Database { }
 }
 
 namespace Autodesk.AutoCAD.EditorInput
